@@ -239,9 +239,9 @@ namespace Evvibex
                 string raw = (await client.GetStringAsync(VersionCheckUrl)).Trim();
                 string remote = raw;
                 string downloadUrl = null;
-                if (raw.Contains('|'))
+                if (raw.Contains("|"))
                 {
-                    var parts = raw.Split('|', 2);
+                    var parts = raw.Split(new[] { '|' }, 2);
                     remote = parts[0].Trim();
                     downloadUrl = parts[1].Trim();
                 }
@@ -378,7 +378,9 @@ namespace Evvibex
                 MessageBox.Show("Evvibex уже запущен.", "Evvibex", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
+#if NETCOREAPP
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainForm());
