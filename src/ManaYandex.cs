@@ -151,7 +151,9 @@ namespace Evvibex
                     "Ошибка: " + ex.Message,
                     AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 OpenExternal(AppUrl);
-                Close();
+                // Завершаем программу; если окно ещё не создано (ошибка в конструкторе) — сразу после его загрузки
+                _isQuitting = true;
+                if (IsHandleCreated) Close(); else Load += (s, e) => Close();
             }
         }
 
