@@ -74,13 +74,21 @@ namespace Evvibex.Tests
             return form;
         }
 
-        // Отвечает на окна сообщений, пока их не станет count; возвращает «заголовок|текст» каждого
+        // Отвечает на окна сообщений, пока их не станет count; возвращает «заголовок|текст» каждого.
+        // Цикл сообщений, который не закончился за 15 с, прерывает и отмечает в списке.
         private static List<string> Dialogs(int count, Action action)
         {
             var seen = new List<string>();
+            var end = DateTime.Now.AddSeconds(15);
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
+                if (DateTime.Now > end)
+                {
+                    timer.Stop();
+                    seen.Add("timeout");
+                    Application.ExitThread();
+                }
                 foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
                 {
                     seen.Add(box.Text + "|" + Get<string>(box, "msgbox_text"));
@@ -217,7 +225,7 @@ namespace Evvibex.Tests
                 hidden = !form.Visible && !form.IsDisposed && tray.Visible;
                 Item(form, "Выход").PerformClick();
             };
-            Application.Run(form);
+            Assert.Empty(Dialogs(0, () => Application.Run(form)));
             Assert.True(hidden);
             Assert.False(tray.Visible);
         }
