@@ -98,9 +98,11 @@ namespace Evvibex
                 core.Settings.IsZoomControlEnabled = true;
                 core.Settings.AreBrowserAcceleratorKeysEnabled = true;
 
-                // Разрешения: микрофон/камера/уведомления/геолокация — без диалога
+                // Разрешения страницам мессенджера: микрофон/камера/уведомления/геолокация — без диалога;
+                // остальным сайтам — обычный запрос WebView2
                 core.PermissionRequested += (s, e) =>
                 {
+                    if (!IsInternalUrl(e.Uri)) return;
                     e.State = CoreWebView2PermissionState.Allow;
                     e.Handled = true;
                 };

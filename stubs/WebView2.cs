@@ -40,7 +40,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     {
-        internal CoreWebView2PermissionRequestedEventArgs() { }
+        internal CoreWebView2PermissionRequestedEventArgs(string uri) { Uri = uri; }
+        public string Uri { get; }
         public CoreWebView2PermissionState State { get; set; }
         public bool Handled { get; set; }
     }

@@ -175,13 +175,16 @@ namespace Evvibex.Tests
         }
 
         [Fact]
-        public void PermissionsAreAllowedWithoutDialog()
+        public void PermissionsAreAllowedWithoutDialogToOwnPagesOnly()
         {
             using var form = NewForm();
-            var args = Args<CoreWebView2PermissionRequestedEventArgs>();
-            Assert.Empty(Dialogs(0, () => Raise(Core(form), "PermissionRequested", args)));
+            var args = Args<CoreWebView2PermissionRequestedEventArgs>("https://app.example/");
+            var other = Args<CoreWebView2PermissionRequestedEventArgs>("https://other.test/");
+            Assert.Empty(Dialogs(0, () => { Raise(Core(form), "PermissionRequested", args); Raise(Core(form), "PermissionRequested", other); }));
             Assert.Equal(CoreWebView2PermissionState.Allow, args.State);
             Assert.True(args.Handled);
+            Assert.Equal(CoreWebView2PermissionState.Default, other.State);
+            Assert.False(other.Handled);
         }
 
         [Fact]
