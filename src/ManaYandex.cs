@@ -138,8 +138,8 @@ namespace Evvibex
 
                 core.DocumentTitleChanged += (s, e) =>
                 {
-                    string tit = core.DocumentTitle;
-                    Text = string.IsNullOrWhiteSpace(tit) || tit == AppName ? AppName : tit + " — Evvibex";
+                    string title = core.DocumentTitle;
+                    Text = string.IsNullOrWhiteSpace(title) || title == AppName ? AppName : title + " — Evvibex";
                 };
 
                 core.Navigate(AppUrl);
