@@ -14,7 +14,7 @@ namespace Evvibex
         private const string AppUrl = "https://app.example/";
         private const string AppName = "Evvibex";
         private const string AppVersion = "4.0.1";
-        private const string UserAgentSuffix = " EVVIBEXApp/4.0.1";
+        private const string UserAgentSuffix = " EVVIBEXApp/" + AppVersion;
         private const string VersionCheckUrl = "https://app.example/downloads/version.txt";
         private const string DownloadPageUrl = "https://app.example/web/#download";
 
