@@ -353,7 +353,7 @@ namespace Evvibex
                 "Evvibex Desktop  v" + AppVersion + "\n\n" +
                 "Полноценное приложение на Microsoft WebView2.\n" +
                 "Мессенджер загружается внутри нативного окна Windows.\n\n" +
-                "https://app.example" + "\n\n© Evvibex Team",
+                "https://app.example\n\n© Evvibex Team",
                 "О программе — Evvibex", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
